@@ -133,7 +133,7 @@ namespace CapacPackage.Model
         /// Each entry records the hours one department spent on this product on one day; the lookup
         /// below takes only the first match for a pair.
         /// </summary>
-        internal List<(int department, double usedHours, DateTime day)> UsedCapacityInDepartmentOnDay { get; set; } = new List<(int department, double usedHours, DateTime day)>();
+        internal List<(int departmentIndex, double capacity, DateTime date)> UsedCapacityInDepartmentOnDay { get; set; } = new List<(int departmentIndex, double capacity, DateTime date)>();
         internal bool IsWithoutDesign { get; set; } = false;
 
         internal ProductResultInfo GetResultInfo(int department, DateTime day)
@@ -144,7 +144,7 @@ namespace CapacPackage.Model
             productResultInfo.Deadline = Deadline;
             // With no matching entry, FirstOrDefault yields a default tuple, so UsedHours becomes
             // 0 instead of throwing.
-            productResultInfo.UsedHours = UsedCapacityInDepartmentOnDay.Where(o => o.department == department && o.day == day).FirstOrDefault().usedHours;
+            productResultInfo.UsedHours = UsedCapacityInDepartmentOnDay.Where(o => o.departmentIndex == department && o.date == day).FirstOrDefault().capacity;
             // The start and finish lists are indexed by department number; a missing index gives
             // DateTime.MinValue. For example, a list of two dates asked for department 3 yields
             // MinValue.
