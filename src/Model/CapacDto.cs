@@ -106,10 +106,12 @@ namespace CapacPackage.Model
 
     /// <summary>
     /// The explicit empty constructor is needed so that "new Product()" runs the field
-    /// initialisers; default(Product) skips them and leaves the lists null.
+    /// initialisers; default(Product) skips them and leaves the lists null. The JSON serializer
+    /// is pointed at it for the same reason.
     /// </summary>
     public struct Product
     {
+        [Newtonsoft.Json.JsonConstructor]
         public Product()
         {
         }
