@@ -151,7 +151,7 @@ namespace CapacPackage.Calculator
                     .Where(o => o.MaterialAvailability.AddDays(_transportDays) < currentCapacityDate || _ignoreMeterialAvailability)
                     .Where(o => o.DesignAvailability.AddDays(_transportDays) < currentCapacityDate || _ignoreDesignAvailability)
                     .Where(o => !o.FinishedInDepartment.Any() || o.FinishedInDepartment.Last().AddDays(_transportDays) < currentCapacityDate)
-                    .OrderBy(o => o.IsWithoutDesign)
+                    .OrderByDescending(o => o.IsWithoutDesign)
                     .ThenBy(o => o.Deadline)
                     .ThenBy(o => o.Priority)
                     .ThenByDescending(o => o.HoursInDepartments.Sum())
