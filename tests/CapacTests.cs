@@ -69,6 +69,16 @@ public class CapacTests
         Assert.Equal(March(6), dto.PhaseSummary["project"].StartTime);
         Assert.Equal(March(9), dto.PhaseSummary["A"].StartTime);
         Assert.Equal(March(6), dto.PhaseSummary["B"].StartTime);
+        Assert.Equal(March(9), dto.PhaseSummary["B"].EndTime);
+        Assert.Equal(March(12), dto.PhaseSummary["project"].EndTime);
+    }
+
+    [Fact]
+    public void PlansProjectWhoseRootHoldsProducts()
+    {
+        // 12 hours at 8 a day: the only phase starts on the 2nd and is done on the 3rd.
+        var dto = Run(EveryDay(2, 8), Leaf("A", 2, 31, 6), 0);
+        Assert.Equal((March(2), March(3)), (dto.PhaseSummary["A"].StartTime, dto.PhaseSummary["A"].EndTime));
     }
 
     [Fact]
@@ -149,6 +159,7 @@ public class CapacTests
         Assert.Equal(expected, RemainingHours(dto));
         Assert.Equal((4.0, 1.0), Used(dto, 2, "A", 0));
         Assert.Equal((4.0, 1.0), Used(dto, 5, "A", 1));
+        Assert.Equal(March(12, 0), dto.PhaseSummary["A"].EndTime);
     }
 
     [Fact]
@@ -189,5 +200,28 @@ public class CapacTests
         Thread.Sleep(200);
         Assert.Equal(days, dto.Capacities.Count);
         Assert.Null(dto.PhaseSummary["A"].EndTime);
+    }
+
+    [Fact]
+    public void RunsWithoutResultObject()
+    {
+        using var rejected = new Capac();
+        Assert.Equal("Configuration validation failed!", Assert.Throws<Exception>(() => rejected.Configure(Week(2, [8]), Root(Leaf("A", 1, 31, 1)))).Message);
+
+        // With nothing to write into, the end of the run shows only as its printed calculation time.
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            using var capac = new Capac();
+            capac.Configure(EveryDay(2, 8), Root(Leaf("A", 1, 31, 16)));
+            capac.Calculate(0);
+            Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("Calculation time is"), 10000));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
     }
 }

@@ -53,7 +53,8 @@ namespace CapacPackage.Calculator
             // Code 1 from the validator means the configuration is rejected. The message goes to
             // the DTO before the exception is thrown.
             if (validationResult.code == 1) { 
-                _capacityDto.Error = validationResult.message;
+                if (_capacityDto != null)
+                    _capacityDto.Error = validationResult.message;
                 throw new Exception("Configuration validation failed!");
             }
 
@@ -170,7 +171,8 @@ namespace CapacPackage.Calculator
                 finished = remainingItems == 0;
                 // Progress is the share of products already finished in all departments. For
                 // example, 3 of 10 remaining gives 0.7. With no products it is 1.
-                _capacityDto.Progress = productsToCalculate > 0 ? Math.Abs(remainingItems - productsToCalculate) / productsToCalculate : 1;
+                if (_capacityDto != null)
+                    _capacityDto.Progress = productsToCalculate > 0 ? Math.Abs(remainingItems - productsToCalculate) / productsToCalculate : 1;
                 logger.Debug("Processing " + _progressPercent.ToString());
             }
 
@@ -257,7 +259,8 @@ namespace CapacPackage.Calculator
                         u.HoursInDepartments.Add(u.HoursPerTonInDepartments[i] == 0 ? 0 : u.Weight * outSourcedWeightRemainingPercent * u.HoursPerTonInDepartments[i]);
                     }
                 } else if (u.HoursInDepartments == null) {
-                    _capacityDto.Error = "Invalid parameters are given for item at id " + u.PhaseId;
+                    if (_capacityDto != null)
+                        _capacityDto.Error = "Invalid parameters are given for item at id " + u.PhaseId;
                     throw new Exception("Configuration validation failed!");
                 }
 
@@ -488,9 +491,10 @@ namespace CapacPackage.Calculator
                     _flatPhaseDictionary[p.Id].StartTime = products
                             .Min(o => o.StartInDepartment[0]);
                     _flatPhaseDictionary[p.Id].EndTime = products
-                            .Max(o => o.StartInDepartment[_numberOfDepartments - 1]);
+                            .Max(o => o.FinishedInDepartment[_numberOfDepartments - 1]);
 
-                    parentIds.Add(p.ParentId);
+                    if (p.ParentId != null)
+                        parentIds.Add(p.ParentId);
                 }
             }
 
@@ -616,7 +620,8 @@ namespace CapacPackage.Calculator
             try
             {
                 // Each day stores its phase usage and the hours left unused per department.
-                _capacityDto.Capacities[DateOnly.FromDateTime(dateTime.Date)] = new CapacityItemDto() {
+                if (_capacityDto != null)
+                    _capacityDto.Capacities[DateOnly.FromDateTime(dateTime.Date)] = new CapacityItemDto() {
                     PhaseStatus = GetPhaseStatus(dateTime),
                     RemainingDepartmentHours = _processedDateCapacities[dateTime] ?? new List<double>()
                 };
