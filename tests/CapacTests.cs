@@ -207,6 +207,8 @@ public class CapacTests
     {
         using var rejected = new Capac();
         Assert.Equal("Configuration validation failed!", Assert.Throws<Exception>(() => rejected.Configure(Week(2, [8]), Root(Leaf("A", 1, 31, 1)))).Message);
+        // Calculating after the rejection fails in the background run without ending the process.
+        rejected.Calculate(0);
 
         // With nothing to write into, the end of the run shows only as its printed calculation time.
         var console = Console.Out;

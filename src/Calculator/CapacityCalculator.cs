@@ -113,7 +113,7 @@ namespace CapacPackage.Calculator
             _isConfigured = true;
         }
 
-        internal async void CalculateAsync(CancellationToken token, int transportDays = 2, bool ignoreMeterialAvailability = false, bool ignoreDesignAvailability = false)
+        internal async Task CalculateAsync(CancellationToken token, int transportDays = 2, bool ignoreMeterialAvailability = false, bool ignoreDesignAvailability = false)
         {
             var calculateStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             if (!_isConfigured) { throw new Exception("Capac not configured!"); }

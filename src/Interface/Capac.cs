@@ -44,9 +44,10 @@ namespace CapacPackage.Interface
               // Returns before the calculation finishes, so true only means the work was queued.
               // If the token is already cancelled, the work never starts. Calling this after
               // Dispose throws ObjectDisposedException when the token is read.
+              // An exception in the run ends its task instead of the process.
               Task.Run(() =>
                   {
-                    _calculator.CalculateAsync(_cancelationTokenSource.Token, transportDays, ignoreMeterialAvailability, ignoreDesignAvailability);
+                    return _calculator.CalculateAsync(_cancelationTokenSource.Token, transportDays, ignoreMeterialAvailability, ignoreDesignAvailability);
                 }, _cancelationTokenSource.Token);
          
 
