@@ -55,7 +55,8 @@ public class CapacTests
         var dto = Run(capacities, Root(Leaf("A", 2, 20, 3, 2), Leaf("B", 1, 13, 4, 4)), 1);
 
         // B (earlier deadline) needs 4 and 4 hours, A 6 and 4. A leaves department 0 on Tuesday,
-        // waits out the transport day and is done in department 1 on Thursday.
+        // waits out the transport day and is done in department 1 on Thursday. A department done
+        // on its first day ends its hours after that day's 8 PM start.
         List<double>[] expected = [[0, 8], [0, 0], [0, 0], [0, 4], [5, 8], [8, 8], [8, 4]];
         Assert.Equal(expected, RemainingHours(dto));
         Assert.Equal((4.0, 1.0), Used(dto, 6, "B", 0));
@@ -69,8 +70,8 @@ public class CapacTests
         Assert.Equal(March(6), dto.PhaseSummary["project"].StartTime);
         Assert.Equal(March(9), dto.PhaseSummary["A"].StartTime);
         Assert.Equal(March(6), dto.PhaseSummary["B"].StartTime);
-        Assert.Equal(March(9), dto.PhaseSummary["B"].EndTime);
-        Assert.Equal(March(12), dto.PhaseSummary["project"].EndTime);
+        Assert.Equal(March(10, 0), dto.PhaseSummary["B"].EndTime);
+        Assert.Equal(March(13, 0), dto.PhaseSummary["project"].EndTime);
     }
 
     [Fact]

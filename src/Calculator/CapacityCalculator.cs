@@ -109,7 +109,7 @@ namespace CapacPackage.Calculator
             }
 
             // Snapshot of the products taken before any hours are consumed.
-            _initialProducts = _productDictionary.ToDictionary(o => o.Key, o => o.Value);
+            _initialProducts = _productDictionary.ToDictionary(o => o.Key, o => o.Value with { HoursInDepartments = o.Value.HoursInDepartments.ToList() });
             _isConfigured = true;
         }
 
