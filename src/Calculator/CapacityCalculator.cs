@@ -103,7 +103,7 @@ namespace CapacPackage.Calculator
                 // A copy of the original hours is kept because HoursInDepartments is reduced while
                 // scheduling. The copy is the base for the per-day weight shares in
                 // GetBottomLevelPhaseStatus.
-                _initialProductHoursInDepartments[product.Id] = product.HoursInDepartments.ToList(); ;
+                _initialProductHoursInDepartments[product.Id] = product.HoursInDepartments.ToList();
                 _productDictionary[product.Id] = product;
                 _workingProductKeys.Add(product.Id);
             }
@@ -121,7 +121,6 @@ namespace CapacPackage.Calculator
             _progressPercent = 0;
 
             List< Task > tasks = new List<Task>();
-            Dictionary<int, DateTime> departmentFinishers = new Dictionary<int, DateTime>();
 
             _transportDays = transportDays;
             _ignoreMeterialAvailability = ignoreMeterialAvailability;
@@ -139,9 +138,6 @@ namespace CapacPackage.Calculator
             {
                 logger.Debug("Processing date " + currentCapacityDate.ToString());
 
-                var testStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-
-                var sortingStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 // Candidates are products not yet finished in every department whose material and
                 // design are available, each counted after the transport days, unless that check
                 // is ignored. They must also have passed the transport wait after their last
@@ -159,8 +155,6 @@ namespace CapacPackage.Calculator
                     .ThenBy(o => o.Id)
                     .Select(o => o.Id)
                     .ToList();
-
-                var sortingEndTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
                 FillDate(currentCapacityDate, productIds);
                 PersistPhasesForDate(currentCapacityDate);
@@ -629,7 +623,6 @@ namespace CapacPackage.Calculator
             }
             catch (Exception ex)
             {
-                var msg = ex.Message;
                 logger.Error(ex.Message);
             }
         }
@@ -670,11 +663,9 @@ namespace CapacPackage.Calculator
                 for (int i = 0; i < _numberOfDepartments; ++i) {
                     newPhaseSatus.ProductionCapacity.Add(new DepartmentStatus());
                 }
-                List<ItemStatus> itemStatuses = new List<ItemStatus>();
 
                 foreach (var subPhaseId in phase.Phases.Keys)
                 {
-                    List<DepartmentStatus> ProductionCapacity = new List<DepartmentStatus>();
                     for (int i = 0; i < _numberOfDepartments; ++i) {
                         newPhaseSatus.ProductionCapacity[i].UsedHour += phaseStatuses[subPhaseId].ProductionCapacity[i].UsedHour;
                         newPhaseSatus.ProductionCapacity[i].UsedWeight += phaseStatuses[subPhaseId].ProductionCapacity[i].UsedWeight;
