@@ -131,7 +131,7 @@ namespace CapacPackage.Calculator
             DateTime currentCapacityDate = _dateCapacities.StartDate.ToDateTime(TimeOnly.Parse("8:00 PM"));
             bool finished = false;
             // A product counts as remaining until it holds a finish date for every department.
-            double remainingItems = GetRemaingingProductIds().Count();
+            double remainingItems = GetRemainingProductIds().Count();
             double productsToCalculate = _productDictionary.Keys.Count;
 
             while (!finished && !token.IsCancellationRequested)
@@ -161,7 +161,7 @@ namespace CapacPackage.Calculator
 
                 _calculatedDateTimes.Add(currentCapacityDate);
                 currentCapacityDate = currentCapacityDate.AddDays(1);
-                remainingItems = GetRemaingingProductIds().Count();
+                remainingItems = GetRemainingProductIds().Count();
                 finished = remainingItems == 0;
                 // Progress is the share of products already finished in all departments. For
                 // example, 3 of 10 remaining gives 0.7. With no products it is 1.
@@ -464,7 +464,7 @@ namespace CapacPackage.Calculator
 
         private void CalculatePhaseSummary()
         {
-            bool isPreconditionChecked = _ignoreDesignAvailability && _ignoreMeterialAvailability;
+            bool arePreconditionsIgnored = _ignoreDesignAvailability && _ignoreMeterialAvailability;
 
             List<string?> parentIds = new List<string?>();
             foreach (Phase p in _bottomLevelPhaseDict.Values)
@@ -474,7 +474,7 @@ namespace CapacPackage.Calculator
                 var products = p.Products.Keys.Where(k => _productDictionary.ContainsKey(k)).Select(k => _productDictionary[k]);
                 if (products.Any())
                 {
-                    if (isPreconditionChecked)
+                    if (arePreconditionsIgnored)
                     {
                         _flatPhaseDictionary[p.Id].OptimalDesignAvailability = products
                             .Min(o => o.OptimalDesignAvailability);
@@ -505,7 +505,7 @@ namespace CapacPackage.Calculator
                     continue;
                 }
 
-                if (isPreconditionChecked)
+                if (arePreconditionsIgnored)
                 {
                     _flatPhaseDictionary[pid].OptimalDesignAvailability = _flatPhaseDictionary[pid].Phases.Values
                         .Min(o => o.OptimalDesignAvailability);
@@ -627,7 +627,7 @@ namespace CapacPackage.Calculator
             }
         }
 
-        private List<string> GetRemaingingProductIds()
+        private List<string> GetRemainingProductIds()
         {
             return _productDictionary.Values.Where(o => o.FinishedInDepartment.Count < _dateCapacities.DefaultDepartmentCapacities.First().Count)
                 .Select(o => o.Id)
@@ -659,19 +659,19 @@ namespace CapacPackage.Calculator
 
                 }
 
-                var newPhaseSatus = new PhaseStatus() { Id = phase.Id, ProductionCapacity = new List<DepartmentStatus>() };
+                var newPhaseStatus = new PhaseStatus() { Id = phase.Id, ProductionCapacity = new List<DepartmentStatus>() };
                 for (int i = 0; i < _numberOfDepartments; ++i) {
-                    newPhaseSatus.ProductionCapacity.Add(new DepartmentStatus());
+                    newPhaseStatus.ProductionCapacity.Add(new DepartmentStatus());
                 }
 
                 foreach (var subPhaseId in phase.Phases.Keys)
                 {
                     for (int i = 0; i < _numberOfDepartments; ++i) {
-                        newPhaseSatus.ProductionCapacity[i].UsedHour += phaseStatuses[subPhaseId].ProductionCapacity[i].UsedHour;
-                        newPhaseSatus.ProductionCapacity[i].UsedWeight += phaseStatuses[subPhaseId].ProductionCapacity[i].UsedWeight;
+                        newPhaseStatus.ProductionCapacity[i].UsedHour += phaseStatuses[subPhaseId].ProductionCapacity[i].UsedHour;
+                        newPhaseStatus.ProductionCapacity[i].UsedWeight += phaseStatuses[subPhaseId].ProductionCapacity[i].UsedWeight;
                     }
                 }
-                phaseStatuses[phase.Id] = newPhaseSatus;
+                phaseStatuses[phase.Id] = newPhaseStatus;
             }
         }
 
