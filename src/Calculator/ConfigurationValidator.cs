@@ -84,11 +84,11 @@ internal class ConfigurationValidator
             throw new("Number of weekdays is not 7!");
 
         // 确保每天的部门数量与总部门数量相同
-        foreach (var departmentCounts in _dateInformation.DefaultDepartmentCapacities)
+        foreach (var weekdayCapacities in _dateInformation.DefaultDepartmentCapacities)
         {
             // Every weekday must list the same number of departments, e.g. seven lists of 4 when
             // the first day has 4.
-            if (departmentCounts.Count != _departmentCount)
+            if (weekdayCapacities.Count != _departmentCount)
                 throw new("Department count mismatch in DefaultDepartmentCapacities!");
         }
         return true;
